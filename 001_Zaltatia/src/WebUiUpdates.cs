@@ -10,7 +10,7 @@ namespace Zaltatia {
     sealed class WebUiUpdates {
         const long Limit = 40L * 1024 * 1024;
         const int HostVersion = 12;
-        const string Feed = "https://updates.example/test/windows-ui/";
+        static readonly string Feed = Environment.GetEnvironmentVariable("ZALTATIA_UI_FEED") ?? "https://updates.example/test/windows-ui/";
         static readonly Regex VersionPattern = new Regex(@"^\d{1,8}\.\d{1,8}\.\d{1,8}$");
         static readonly Regex ReleasePattern = new Regex(@"^\d{1,8}\.\d{1,8}\.\d{1,8}-[a-f0-9]{64}$");
         readonly string root, bundled; readonly object gate=new object();
