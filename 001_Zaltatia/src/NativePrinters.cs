@@ -141,13 +141,19 @@ namespace Zaltatia {
         static PageSettings A4(string queue) {
             if (!IsQueueReady(queue)) throw new IOException(Unavailable);
             var settings = new PrinterSettings { PrinterName = queue };
-            var paper = settings.PaperSizes.Cast<PaperSize>().FirstOrDefault(value => value.Kind == PaperKind.A4) ?? new PaperSize("A4", 827, 1169);
+            var paper = settings.PaperSizes.Cast<PaperSize>().FirstOrDefault(value => value.Kind == PaperKind.A4 || value.PaperName == "A4") ?? new PaperSize("A4", 827, 1169);
             return new PageSettings(settings) { PaperSize = paper, Margins = new Margins(0, 0, 0, 0) };
         }
         static double Millimetres(float hundredthsOfInch) { return Math.Round(hundredthsOfInch * 0.254, 2); }
+        /// <summary>In hundredths of an inch; a driver that reports no printable area gives the paper less its hard margins.</summary>
+        static RectangleF Printable(PageSettings page) {
+            var area = page.PrintableArea;
+            return area.Width > 0 && area.Height > 0 ? area : new RectangleF(page.HardMarginX, page.HardMarginY,
+                page.PaperSize.Width - 2 * page.HardMarginX, page.PaperSize.Height - 2 * page.HardMarginY);
+        }
         /// <summary>The printable rectangle of an A4 page on the queue, in millimetres.</summary>
         public static object GetA4PrintableArea(string queue) {
-            var area = A4(queue).PrintableArea;
+            var area = Printable(A4(queue));
             return new { left = Millimetres(area.X), top = Millimetres(area.Y), width = Millimetres(area.Width), height = Millimetres(area.Height) };
         }
         /// <summary>Prints each base64 page image on its own A4 page, scaled to the printable area.</summary>
@@ -160,7 +166,7 @@ namespace Zaltatia {
                 using (var document = new PrintDocument { PrinterSettings = page.PrinterSettings, DefaultPageSettings = page, DocumentName = "ZaltaTia A4", PrintController = new StandardPrintController() }) {
                     int next = 0;
                     document.PrintPage += delegate(object sender, PrintPageEventArgs e) {
-                        var area = e.PageSettings.PrintableArea;
+                        var area = Printable(e.PageSettings);
                         e.Graphics.DrawImage(images[next], 0, 0, area.Width, area.Height);
                         e.HasMorePages = ++next < images.Count;
                     };
