@@ -32,6 +32,32 @@ namespace Zaltatia.Tests {
         }
 
         [Fact]
+        public void InstallerUpdateOpensTheInstalledApp() {
+            using (var app = new App()) {
+                string installed = Directory.CreateDirectory(Path.Combine(app.Data, "Programs", "ZaltaTia")).FullName;
+                foreach (var file in Directory.GetFiles(App.AppFolder)) File.Copy(file, Path.Combine(installed, Path.GetFileName(file)));
+                app.Start("--update 999999", App.Setup);
+                Assert.Contains("\"version\":\"1.0.10\"", app.Call(1, "getInfo"));
+            }
+        }
+
+        [Fact]
+        public void SiteAllowsOnlyItsOwnPages() {
+            Assert.True(AppSite.DesktopTest.Allows(new Uri(App.Bundled + "sales")));
+            Assert.True(AppSite.DesktopTest.Allows(new Uri("https://zaltatia.example/test")));
+            Assert.False(AppSite.DesktopTest.Allows(new Uri("https://zaltatia.example/testing")));
+            Assert.False(AppSite.DesktopTest.Allows(new Uri("http://zaltatia.example/test/")));
+            Assert.True(AppSite.Website.Allows(new Uri("https://zaltatia.example/pos")));
+            Assert.False(AppSite.Website.Allows(new Uri("https://zaltatia.example.evil/")));
+            string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Assert.Same(AppSite.DesktopTest, AppSite.Load(root));
+            Assert.Throws<IOException>(() => AppSite.Save(root, "nope"));
+            AppSite.Save(root, "website");
+            Assert.Same(AppSite.Website, AppSite.Load(root));
+            Directory.Delete(root, true);
+        }
+
+        [Fact]
         public void ServesTheBundledUi() {
             using (var app = new App().Start()) {
                 app.Navigate(App.Bundled + "version.json", "200 application/json");
