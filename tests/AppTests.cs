@@ -83,6 +83,10 @@ namespace Zaltatia.Tests {
                 Assert.Contains("only available to the bundled UI", app.Call(5, "sql", "{\"action\":\"info\"}"));
                 Assert.Contains("browser download for app packages", app.Call(6, "downloadApk", "{\"token\":\"t\"}"));
                 Assert.True(Directory.Exists(Path.Combine(app.Data, "ZaltaTia", "sites", "website", "WebView2")));
+                app.Send("{\"id\":7,\"method\":\"chooseWebsite\",\"data\":{}}");
+                Process.Start("xdotool", "search --sync --name \"App Settings\"").WaitForExit();
+                Process.Start("xdotool", "key Up Return").WaitForExit();
+                app.Expect(line => line.StartsWith("navigated " + server.Origin + "/test/ 200"));
             }
         }
 
