@@ -42,7 +42,7 @@ namespace Microsoft.Web.WebView2.Core {
     public enum CoreWebView2PrintDialogKind { Browser, System }
     public enum CoreWebView2PrintMediaSize { Default, Custom }
     public enum CoreWebView2PrintStatus { Succeeded, PrinterUnavailable, OtherError }
-    public enum CoreWebView2WebErrorStatus { Unknown, Timeout, ConnectionAborted, ConnectionReset, CannotConnect, HostNameNotResolved }
+    public enum CoreWebView2WebErrorStatus { Unknown, Timeout, CannotConnect, HostNameNotResolved }
     public class CoreWebView2EnvironmentOptions { }
     public class CoreWebView2Environment {
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options) {
