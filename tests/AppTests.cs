@@ -167,6 +167,10 @@ namespace Zaltatia.Tests {
                 app.Call(5, "sql", "{\"action\":\"begin\"}"); app.Call(6, "sql", batch("INSERT INTO sales VALUES(?)")); app.Call(7, "sql", "{\"action\":\"rollback\"}");
                 Assert.Contains("Unsupported native statement", app.Call(8, "sql", "{\"action\":\"batch\",\"statements\":[{\"sql\":\"PRAGMA user_version=1\"}]}"));
                 Assert.Contains("\"capacityBytes\":", app.Call(9, "sql", "{\"action\":\"info\"}"));
+                app.Call(10, "sql", "{\"action\":\"begin\"}");
+                Assert.Contains("constraint failed", app.Call(11, "sql", batch("INSERT OR ROLLBACK INTO sales(rowid,name) VALUES(1,?)")));
+                Assert.Contains("\"result\"", app.Call(12, "sql", "{\"action\":\"rollback\"}"));
+                Assert.Contains("\"result\"", app.Call(13, "sql", "{\"action\":\"begin\"}"));
                 app.Stop();
                 using (var again = new App(app.Home).Start())
                     Assert.Contains("{\"rows\":[{\"n\":1}]}", again.Call(1, "sql", batch("SELECT COUNT(*) AS n FROM sales WHERE name=?")));

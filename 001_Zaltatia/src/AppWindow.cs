@@ -181,7 +181,7 @@ namespace Zaltatia {
             MaximizedBounds = Screen.FromControl(this).WorkingArea;
             Resize += delegate { UpdateWindowCorners(); PublishWindowState(); };
             DpiChanged += delegate { UpdateWindowCorners(); };
-            try { Icon = new Icon(Path.Combine(assets, "favicon.ico")); } catch { }
+            try { using (var icon = WebAssets.Read(assets, "favicon.ico", 128 * 1024 * 1024)) if (icon != null) Icon = new Icon(icon); } catch { }
             Controls.Add(view); view.Dock = DockStyle.Fill;
             Controls.Add(loading); loading.BringToFront();
             loading.BackColor = Color.FromArgb(24, 24, 24);
@@ -235,6 +235,7 @@ namespace Zaltatia {
         private object ChooseWebsite(Dictionary<string,object> theme=null) {
             var backgroundColor=ThemeColor(theme,"background",SystemColors.Control);
             var foregroundColor=ThemeColor(theme,"foreground",SystemColors.ControlText);
+            bool changed;
             using (var dialog = new Form{Text="App Settings", Width=440, Height=390, MinimumSize=new Size(320,370),
                 StartPosition=FormStartPosition.CenterParent, MinimizeBox=false, MaximizeBox=false,
                 BackColor=backgroundColor, ForeColor=foregroundColor,AutoScaleMode=AutoScaleMode.Font}) {
@@ -285,9 +286,10 @@ namespace Zaltatia {
                 items.Controls.Add(new Label{Text="Website",AutoSize=true,Margin=new Padding(0,0,0,8)},0,0);
                 items.Controls.Add(choices,0,1); items.Controls.Add(note,0,2); items.Controls.Add(buttons,0,3); items.Controls.Add(update,0,4);
                 dialog.Controls.Add(items); dialog.AcceptButton=save; dialog.CancelButton=cancel;
-                if (dialog.ShowDialog(this) == DialogResult.OK) BeginInvoke(new Action(Restart));
+                changed = dialog.ShowDialog(this) == DialogResult.OK;
+                if (changed) BeginInvoke(new Action(Restart));
             }
-            return new { theme = AppSite.Load(dataRoot).Id, changed = true };
+            return new { theme = AppSite.Load(dataRoot).Id, changed };
         }
         private static string WindowChrome() {
             using (var stream = typeof(AppWindow).Assembly.GetManifestResourceStream("zaltatia-window-chrome.js"))

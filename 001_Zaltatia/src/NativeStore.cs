@@ -32,6 +32,7 @@ namespace Zaltatia {
   [DllImport("winsqlite3",CallingConvention=CallingConvention.Cdecl)] static extern int sqlite3_column_bytes(IntPtr statement,int col);
   [DllImport("winsqlite3",CallingConvention=CallingConvention.Cdecl)] static extern IntPtr sqlite3_column_name(IntPtr statement,int col);
   [DllImport("winsqlite3",CallingConvention=CallingConvention.Cdecl)] static extern IntPtr sqlite3_errmsg(IntPtr db);
+  [DllImport("winsqlite3",CallingConvention=CallingConvention.Cdecl)] static extern int sqlite3_get_autocommit(IntPtr db);
   static byte[] Utf8(string value){ return Encoding.UTF8.GetBytes(value+"\0"); }
   /// <summary>
   /// With no length given, this reads up to the NUL terminator. A null pointer gives back an empty
@@ -60,7 +61,8 @@ namespace Zaltatia {
    // can't fail with a busy error partway through.
    if(action=="begin"){ if(active) throw new IOException("A native transaction is already active"); Execute("BEGIN IMMEDIATE",new object[0]); active=true; }
    else if(action=="commit"){ if(!active) throw new IOException("No active native transaction"); Execute("COMMIT",new object[0]); active=false; }
-   else if(action=="rollback"){ if(active) Execute("ROLLBACK",new object[0]); active=false; }
+   // A failed statement may already have made SQLite roll the transaction back by itself.
+   else if(action=="rollback"){ if(active&&sqlite3_get_autocommit(db)==0) Execute("ROLLBACK",new object[0]); active=false; }
    else if(action=="batch"){ var statements=Json.Array(request,"statements"); if(statements.Length>32768) throw new IOException("SQLite batch is too large");
     foreach(Dictionary<string,object> statement in statements){ string sql=Json.Text(statement,"sql","").Trim();
      // Setup and transaction commands are refused so a batch can't end or nest the transaction
@@ -91,6 +93,6 @@ namespace Zaltatia {
   /// An open transaction is rolled back before the handle is closed, so its partial writes are
   /// never committed on shutdown.
   /// </summary>
-  public void Dispose(){ lock(gate) if(db!=IntPtr.Zero){if(active)Execute("ROLLBACK",new object[0]); active=false;sqlite3_close_v2(db);db=IntPtr.Zero;} }
+  public void Dispose(){ lock(gate) if(db!=IntPtr.Zero){if(active&&sqlite3_get_autocommit(db)==0)Execute("ROLLBACK",new object[0]); active=false;sqlite3_close_v2(db);db=IntPtr.Zero;} }
  }
 }
