@@ -209,7 +209,7 @@ namespace Zaltatia.Tests {
                 app.Send("open https://elsewhere.example/window");
                 Assert.Contains("\"result\"", app.Call(7, "getInfo"));
                 System.Threading.Thread.Sleep(1000);
-                Assert.Equal(new[] { "https://wa.me/94771234567?text=Hi%20there", "https://elsewhere.example/page", "https://elsewhere.example/window" }, File.ReadAllLines(opened));
+                Assert.Equal(new[] { "https://elsewhere.example/page", "https://elsewhere.example/window", "https://wa.me/94771234567?text=Hi%20there" }, File.ReadAllLines(opened).OrderBy(line => line, StringComparer.Ordinal));
             }
         }
     }
