@@ -22,7 +22,7 @@ namespace Zaltatia {
         [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr value);
         private AppSite site = AppSite.DesktopTest;
         private string profileRoot;
-        private string assets = ":embedded:";
+        private string assets = WebAssets.Embedded;
         private readonly string dataRoot = AppSite.DataRoot();
         private string Origin { get { return site.Origin; } }
         private readonly WebView2 view = new WebView2();
@@ -385,12 +385,12 @@ namespace Zaltatia {
             Stream stream;
             try {
                 stream = WebAssets.Read(assets, rel == "" ? "index.html" : rel, 128 * 1024 * 1024);
-                if (stream == null && string.IsNullOrEmpty(global::System.IO.Path.GetExtension(rel))) {
+                if (stream == null && string.IsNullOrEmpty(Path.GetExtension(rel))) {
                     rel = "index.html"; stream = WebAssets.Read(assets, rel, 128 * 1024 * 1024);
                 }
             } catch (IOException) { e.Response = environment.CreateWebResourceResponse(new MemoryStream(), 403, "Forbidden", ""); return; }
             if (stream == null) { e.Response = environment.CreateWebResourceResponse(new MemoryStream(), 404, "Not Found", ""); return; }
-            string final = rel == "" ? "index.html" : rel, ext = global::System.IO.Path.GetExtension(final).ToLowerInvariant();
+            string final = rel == "" ? "index.html" : rel, ext = Path.GetExtension(final).ToLowerInvariant();
             string type = "application/octet-stream";
             if (ext == ".html") type = "text/html; charset=utf-8";
             else if (ext == ".js" || ext == ".mjs") type = "text/javascript; charset=utf-8";
