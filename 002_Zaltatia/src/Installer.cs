@@ -78,12 +78,12 @@ class Installer {
             }
             object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
             foreach (Environment.SpecialFolder folder in new[] { Environment.SpecialFolder.Programs, Environment.SpecialFolder.DesktopDirectory }) {
-                object link = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { Path.Combine(Environment.GetFolderPath(folder), "ZaltaTia.lnk") });
-                link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { executable });
-                link.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { installRoot });
-                link.GetType().InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { "ZaltaTia" });
-                link.GetType().InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, link, new object[] { executable });
-                link.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, null);
+                object link = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { Path.Combine(Environment.GetFolderPath(folder), "ZaltaTia.lnk") });
+                link.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { executable });
+                link.GetType().InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { installRoot });
+                link.GetType().InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { "ZaltaTia" });
+                link.GetType().InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { executable });
+                link.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
             }
             Zaltatia.WindowsStartup.Install(executable); finished = true;
             if (repair) Open(executable);
