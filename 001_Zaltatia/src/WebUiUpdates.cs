@@ -44,7 +44,7 @@ namespace Zaltatia {
         /// The manifest is capped at 4096 bytes and rejected unless its version, hash, size (1 byte
         /// to 40 MiB) and minimum host code are all well formed.
         /// </summary>
-        static Manifest Latest(){ using(var ms=new MemoryStream()){ Fetch("manifest.json",ms,4096); var m=Json.Object(Encoding.UTF8.GetString(ms.ToArray())); var release=new Manifest{Version=Json.Text(m,"version",""),Hash=Json.Text(m,"sha256",""),Size=Json.Number(m,"size_bytes",0),Minimum=Json.Number(m,"minimum_app_version_code",0)}; if(!VersionPattern.IsMatch(release.Version)||!Regex.IsMatch(release.Hash,"^[a-f0-9]{64}$")||release.Size<=0||release.Size>Limit||release.Minimum<1)throw new IOException("Invalid Windows UI update manifest."); return release; } }
+        static Manifest Latest(){ using(var ms=new MemoryStream()){ Fetch("manifest.json",ms,4096); var fields=Json.Object(Encoding.UTF8.GetString(ms.ToArray())); var manifest=new Manifest{Version=Json.Text(fields,"version",""),Hash=Json.Text(fields,"sha256",""),Size=Json.Number(fields,"size_bytes",0),Minimum=Json.Number(fields,"minimum_app_version_code",0)}; if(!VersionPattern.IsMatch(manifest.Version)||!Regex.IsMatch(manifest.Hash,"^[a-f0-9]{64}$")||manifest.Size<=0||manifest.Size>Limit||manifest.Minimum<1)throw new IOException("Invalid Windows UI update manifest."); return manifest; } }
         public object Check(string current){ var manifest=Latest(); return Tuple.Create(manifest.Version, manifest.Minimum<=HostVersion && Newer(manifest.Version,current)); }
         public Release Download(string current){
             lock(gate){
